@@ -1,14 +1,8 @@
-using System.IO;
-using System.Text.Json;
-
 namespace ClaudeIndicators;
 
 /// <summary>The user's Jira connection, kept as jira.json beside cards.json.</summary>
 public sealed class JiraSettings
 {
-    private static readonly string Path = System.IO.Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ClaudeIndicators", "jira.json");
-
     private const int DefaultRefreshMinutes = 5;
 
     /// <summary>e.g. https://example.atlassian.net</summary>
@@ -27,26 +21,8 @@ public sealed class JiraSettings
 
     public string BrowseUrl(string key) => Site.TrimEnd('/') + "/browse/" + key;
 
-    public static JiraSettings Load()
-    {
-        try
-        {
-            if (File.Exists(Path) && JsonSerializer.Deserialize<JiraSettings>(File.ReadAllText(Path)) is { } s)
-                return s;
-        }
-        catch { }
-        // A missing, unreadable or malformed file gives settings that are not configured.
-        return new JiraSettings();
-    }
+    /// <summary>Settings that are not configured when jira.json is missing or malformed.</summary>
+    public static JiraSettings Load() => AppDataFile.Load<JiraSettings>("jira.json");
 
-    public void Save()
-    {
-        try
-        {
-            // As with cards.json, a failed write leaves the settings in memory only.
-            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path)!);
-            File.WriteAllText(Path, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
-        }
-        catch { }
-    }
+    public void Save() => AppDataFile.Save("jira.json", this);
 }

@@ -18,7 +18,8 @@ public sealed class UsageStoreTests : IDisposable
                 : (200, """
                     {"seven_day":{"utilization":10.5,"resets_at":"2026-12-20T08:00:00+00:00"},
                      "five_hour":{"utilization":42.0,"resets_at":"2026-12-13T15:00:00+00:00"},
-                     "seven_day_opus":null}
+                     "seven_day_opus":null,
+                     "seven_day_sonnet":{"utilization":95,"resets_at":null}}
                     """));
         Environment.SetEnvironmentVariable("ANTHROPIC_BASE_URL", _api.Url);
     }
@@ -44,6 +45,7 @@ public sealed class UsageStoreTests : IDisposable
         {
             new UsageWindow("Session (5 hr)", 42.0, new DateTime(2026, 12, 13, 15, 0, 0, DateTimeKind.Utc)),
             new UsageWindow("Week", 10.5, new DateTime(2026, 12, 20, 8, 0, 0, DateTimeKind.Utc)),
+            new UsageWindow("Week (Sonnet)", 95, null),
         }, usage.Windows);
     }
 
@@ -61,7 +63,7 @@ public sealed class UsageStoreTests : IDisposable
         await usage.RefreshAsync();
 
         Assert.Equal(2, _api.Requests);
-        Assert.Equal(2, usage.Windows.Count);
+        Assert.Equal(3, usage.Windows.Count);
     }
 
     [Fact]
