@@ -83,7 +83,11 @@ public sealed class FakeServer : IDisposable
     }
 
     public FakeServer(Func<HttpListenerRequest, (int Status, string Body)> answer)
-        : this(request => answer(request) is var (status, body) ? (status, Encoding.UTF8.GetBytes(body)) : default)
+        : this(request =>
+        {
+            var (status, body) = answer(request);
+            return (status, Encoding.UTF8.GetBytes(body));
+        })
     {
     }
 

@@ -32,6 +32,7 @@ public sealed class UpdateCheckerTests : IDisposable
     public void Dispose()
     {
         File.Delete(UpdateJson);
+        if (Directory.Exists(UpdateFolder)) Directory.Delete(UpdateFolder, recursive: true);
         _site.Dispose();
     }
 
