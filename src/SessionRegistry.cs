@@ -108,6 +108,7 @@ public static class SessionRegistry
 
             DateTime? statusUpdated = null;
             if (root.TryGetProperty("statusUpdatedAt", out var when)
+                && when.ValueKind == JsonValueKind.Number
                 && when.TryGetInt64(out var ms))
             {
                 // statusUpdatedAt is Unix epoch milliseconds; 1000 becomes 1970-01-01 00:00:01

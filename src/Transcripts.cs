@@ -217,7 +217,8 @@ public static class Transcripts
     }
 
     static long Number(JsonElement obj, string property)
-        => obj.TryGetProperty(property, out var value) && value.TryGetInt64(out long n) ? n : 0;
+        => obj.TryGetProperty(property, out var value) && value.ValueKind == JsonValueKind.Number
+            && value.TryGetInt64(out long n) ? n : 0;
 
     // Claude Code maps every non-alphanumeric path character to a dash.
     static string ProjectFolderName(string cwd)

@@ -30,6 +30,9 @@ public sealed class ReaderTests
         File.AppendAllText(path, Filler(1_100_000) + Usage(3000));
         var second = Transcripts.Read(path)!;
         Assert.Equal(("Night build", 3000L), (second.Title, second.ContextTokens));
+        // A count that is null or a string counts as zero.
+        File.AppendAllText(path, """{"type":"assistant","message":{"model":"n","usage":{"input_tokens":4000,"output_tokens":null,"cache_read_input_tokens":"5"}}}""" + "\n");
+        Assert.Equal((4000L, "n"), (Transcripts.Read(path)!.ContextTokens, Transcripts.Read(path)!.Model));
     }
 
     [Fact]
@@ -43,6 +46,8 @@ public sealed class ReaderTests
         // This run's pid, but a process start that isn't this run's: the pid was reused.
         TestHome.Write(Path.Combine(TestHome.Claude, "sessions", "reused.json"),
             $$"""{"sessionId":"reused","pid":{{Environment.ProcessId}},"procStart":"12345"}""");
+        TestHome.Write(Path.Combine(TestHome.Claude, "sessions", "unstamped.json"),
+            $$"""{"sessionId":"unstamped","pid":{{Environment.ProcessId}},"statusUpdatedAt":null}""");
 
         var registry = SessionRegistry.Load();
 
@@ -50,6 +55,7 @@ public sealed class ReaderTests
         Assert.True(registry["twin"].IsAlive);
         Assert.Equal("busy", registry["TWIN"].Status);
         Assert.False(registry["reused"].IsAlive);
+        Assert.Null(registry["unstamped"].StatusUpdatedUtc);
     }
 
     [Fact]
