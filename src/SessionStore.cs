@@ -135,12 +135,12 @@ public sealed class SessionStore : IDisposable
         foreach (var reg in registry.Values.Where(r => r.IsAlive && !snapshots.ContainsKey(r.SessionId)))
         {
             // A synthetic snapshot has no FilePath, so dismissing it deletes nothing. Without a
-            // registry timestamp its activity is "now", which also lets it pass a dismiss mark
-            // recorded earlier.
+            // registry timestamp its activity is "now", or the dismiss mark if there is one, so it
+            // does not pass that mark.
             snapshots[reg.SessionId] = new Snapshot(
                 reg.SessionId, null, reg.Status == "busy" ? "working" : "done",
                 reg.Cwd, null, "Claude reports: " + reg.Status, null,
-                reg.StatusUpdatedUtc ?? now);
+                reg.StatusUpdatedUtc ?? (_dismissed.TryGetValue(reg.SessionId, out var dismissedAt) ? dismissedAt : now));
         }
 
         var shown = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
