@@ -247,7 +247,7 @@ public sealed class UpdateChecker : INotifyPropertyChanged, IDisposable
             using var doc = JsonDocument.Parse(File.ReadAllText(path));
             return doc.RootElement.TryGetProperty("feedUrl", out var url)
                 && Uri.TryCreate(url.GetString(), UriKind.Absolute, out var feed)
-                && feed.Scheme is "https" or "http"
+                && (feed.Scheme == "https" || (feed.Scheme == "http" && feed.IsLoopback))
                     ? feed : null;
         }
         catch

@@ -109,5 +109,11 @@ public sealed class UpdateCheckerTests : IDisposable
         using var unreachable = new UpdateChecker();
         await unreachable.CheckAsync(manual: true);
         Assert.Equal("Couldn't reach the update site", unreachable.Status);
+
+        // Plain http is taken only from this machine.
+        FeedAt("http://updates.example.com/feed.json");
+        using var plain = new UpdateChecker();
+        await plain.CheckAsync(manual: true);
+        Assert.Equal("No update site configured", plain.Status);
     }
 }
