@@ -32,7 +32,8 @@ public sealed class ReaderTests
         Assert.Equal(("Night build", 3000L), (second.Title, second.ContextTokens));
         // A count that is null or a string counts as zero.
         File.AppendAllText(path, """{"type":"assistant","message":{"model":"n","usage":{"input_tokens":4000,"output_tokens":null,"cache_read_input_tokens":"5"}}}""" + "\n");
-        Assert.Equal((4000L, "n"), (Transcripts.Read(path)!.ContextTokens, Transcripts.Read(path)!.Model));
+        var third = Transcripts.Read(path)!;
+        Assert.Equal((4000L, "n"), (third.ContextTokens, third.Model));
     }
 
     [Fact]
