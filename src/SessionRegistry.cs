@@ -31,7 +31,7 @@ public sealed record RegistryEntry(
 /// </summary>
 public static class SessionRegistry
 {
-    private static readonly string Directory_ =
+    private static readonly string SessionsDirectory =
         System.IO.Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
             ".claude",
@@ -51,7 +51,7 @@ public static class SessionRegistry
         {
             // A missing directory throws DirectoryNotFoundException, an IOException, so no
             // registry yields an empty index.
-            files = System.IO.Directory.GetFiles(Directory_, "*.json");
+            files = System.IO.Directory.GetFiles(SessionsDirectory, "*.json");
         }
         catch (IOException)
         {
