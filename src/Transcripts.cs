@@ -81,7 +81,7 @@ public static class Transcripts
     /// The session's latest title, context fill, and model. Null when the file is
     /// missing or unreadable, which reads the same as "unknown" to every caller.
     /// </summary>
-    public static TranscriptInfo? Read(string transcriptPath)
+    public static TranscriptInfo? Read(string? transcriptPath)
     {
         if (string.IsNullOrEmpty(transcriptPath))
         {
