@@ -79,10 +79,10 @@ public sealed class UsageStore : IDisposable
         finally { _isRefreshing = false; }
     }
 
-    /// <summary>five_hour "Session (5 hr)", seven_day "Week", seven_day_opus "Week (Opus)"; null for
-    /// anything that is not a rate-limit window.</summary>
     private const string ModelWeekPrefix = "seven_day_";
 
+    /// <summary>five_hour "Session (5 hr)", seven_day "Week", seven_day_opus "Week (Opus)"; null for
+    /// anything that is not a rate-limit window.</summary>
     private static string? TitleOf(string name) => name switch
     {
         "five_hour" => "Session (5 hr)",
